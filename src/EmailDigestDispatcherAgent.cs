@@ -136,7 +136,8 @@ namespace Fenlalio.Communication.Library.EmailDigestDispatcherAgent
                         DigestNotificationItem digestNotificationItem = new DigestNotificationItem()
                         {
                             UserEmail = recipients,
-                            Periciodity = periodicity
+                            Periciodity = periodicity,
+                            CompanyCode = callerCompanyCode
                         };
 
                         var digestItems = new OpportunitiesDigest()
@@ -144,7 +145,7 @@ namespace Fenlalio.Communication.Library.EmailDigestDispatcherAgent
                             OwnerCompanyCode = callerCompanyCode
                         };
 
-                        var idsList = new EntityIdListDataRecord();
+                        var idsList = GetCategoriesByInterestList(interests.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(long.Parse).ToList(), isGlobal, callerCompanyCode);
 
                         if (isGetCategoriesSucceeded)
                         {
@@ -308,9 +309,6 @@ namespace Fenlalio.Communication.Library.EmailDigestDispatcherAgent
                             }
                         }
 
-                        // InterestTitle is only assigned inside GetCategoriesByInterestList. In
-                        // this flow it keeps its empty initial value unless an earlier call on the
-                        // same instance changed it.
                         digestNotificationItem.InterestTitle = this.InterestTitle;
                         if (digestItems != null)
                         {
@@ -862,9 +860,6 @@ namespace Fenlalio.Communication.Library.EmailDigestDispatcherAgent
                                 result = result.Replace("$Content.Body$", File.ReadAllText(filePath));
                                 if (!string.IsNullOrEmpty(result))
                                 {
-                                    // digest.CompanyCode is never assigned when the item is built
-                                    // in SendItem, so the skin lookup here receives whatever
-                                    // default that property holds.
                                     skinList = GetSkinCode(digest.CompanyCode);
 
                                     if (!string.IsNullOrEmpty(skinList[SkinCodeStr]))
