@@ -115,11 +115,16 @@ namespace PlatformStandIns
 
     public class ContractNoticeRecord : ContractNoticeDataContract
     {
-        [XmlAttribute] public long[] CategoryIds { get; set; } = new long[0];
+        // The serializer sets a list attribute that is left out to null: it reads as empty.
+        private long[] _categoryIds = new long[0];
+        private string[] _invitedCompanyCodes = new string[0];
+        private string[] _dossierCompanyCodes = new string[0];
+
+        [XmlAttribute] public long[] CategoryIds { get => _categoryIds; set => _categoryIds = value ?? new long[0]; }
         /// <summary>Companies invited directly to the notice.</summary>
-        [XmlAttribute] public string[] InvitedCompanyCodes { get; set; } = new string[0];
+        [XmlAttribute] public string[] InvitedCompanyCodes { get => _invitedCompanyCodes; set => _invitedCompanyCodes = value ?? new string[0]; }
         /// <summary>Companies whose opportunity dossier holds the notice.</summary>
-        [XmlAttribute] public string[] DossierCompanyCodes { get; set; } = new string[0];
+        [XmlAttribute] public string[] DossierCompanyCodes { get => _dossierCompanyCodes; set => _dossierCompanyCodes = value ?? new string[0]; }
 
         internal T CopyAs<T>() where T : ContractNoticeDataContract, new()
         {
