@@ -12,14 +12,12 @@ using PlatformStandIns;
 
 namespace AlneDex.Services.Community.Contracts
 {
+    /// <summary>A request, made in the caller's business transaction context.</summary>
     public abstract class RequestMessage
     {
         protected RequestMessage(BusinessTransaction context)
         {
-            Context = context;
         }
-
-        public BusinessTransaction Context { get; private set; }
     }
 
     public abstract class ResponseMessage<TResult> where TResult : class

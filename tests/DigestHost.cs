@@ -23,6 +23,9 @@ namespace EmailDigestDispatcherAgent.Tests
             + "<ApplicationAddress ApplicationName=\"StaticContent\" BaseAddress=\"https://static.example.com/\" />"
             + "<ApplicationAddress ApplicationName=\"BusinessLine\" BaseAddress=\"https://tendering.example.com/\" />";
 
+        public const string RoadsInterest = "<Interest Id=\"1\" CompanyCode=\"ACME\" Title=\"Roads\"><Category CategoryCode=\"45233000\" CategoryTypeCode=\"CPV\" /></Interest>";
+        public const string RoadsCategory = "<Category Id=\"5\" Code=\"45233000\" TypeCode=\"CPV\" Norm=\"CPV\" Version=\"2008\" />";
+
         private static readonly string Resources = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources") + "/";
 
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "digest-" + Guid.NewGuid().ToString("N"));

@@ -18,10 +18,10 @@ namespace EmailDigestDispatcherAgent.Tests
             {
                 host.Store(
                     notices: Notice("INV", 1, invited: "ACME") + Notice("DOS", 2, dossier: "ACME") + Notice("CAT", 3, categoryIds: "5"),
-                    interests: "<Interest Id=\"12\" CompanyCode=\"ACME\" Title=\"Roads\"><Category CategoryCode=\"45233000\" CategoryTypeCode=\"CPV\" /></Interest>",
-                    categories: "<Category Id=\"5\" Code=\"45233000\" TypeCode=\"CPV\" Norm=\"CPV\" Version=\"2008\" />");
+                    interests: RoadsInterest,
+                    categories: RoadsCategory);
 
-                Assert.Equal(new[] { Delivered, null }, host.Send(Content(periodicity, "12", totalOpportunities: 42)));
+                Assert.Equal(new[] { Delivered, null }, host.Send(Content(periodicity, "1", totalOpportunities: 42)));
 
                 var mail = host.Mail();
                 Assert.StartsWith("Priority: High\nFrom: noreply@example.com\nTo: buyer@acme.example.com; sales@acme.example.com\nSubject: " + subject + "\n", mail);
@@ -71,10 +71,10 @@ namespace EmailDigestDispatcherAgent.Tests
             {
                 host.Store(
                     notices: Notice("ROADS", 1, categoryIds: "5") + Notice("SOFTWARE", 2, categoryIds: "6") + Notice("OTHER", 3, categoryIds: "7"),
-                    interests: "<Interest Id=\"1\" CompanyCode=\"ACME\" Title=\"Roads\"><Category CategoryCode=\"45233000\" CategoryTypeCode=\"CPV\" /></Interest>"
+                    interests: RoadsInterest
                         + "<Interest Id=\"2\" CompanyCode=\"ACME\" Title=\"Software\"><Category CategoryCode=\"99999999\" CategoryTypeCode=\"CPV\" /><Category CategoryCode=\"48000000\" CategoryTypeCode=\"CPV\" /></Interest>"
                         + "<Interest Id=\"3\" CompanyCode=\"OTHER\" Title=\"Other\"><Category CategoryCode=\"30000000\" CategoryTypeCode=\"CPV\" /></Interest>",
-                    categories: "<Category Id=\"5\" Code=\"45233000\" TypeCode=\"CPV\" Norm=\"CPV\" Version=\"2008\" />"
+                    categories: RoadsCategory
                         + "<Category Id=\"6\" Code=\"48000000\" TypeCode=\"CPV\" Norm=\"CPV\" Version=\"2008\" />"
                         + "<Category Id=\"7\" Code=\"30000000\" TypeCode=\"CPV\" Norm=\"CPV\" Version=\"2008\" />");
 

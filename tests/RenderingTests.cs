@@ -90,8 +90,8 @@ namespace EmailDigestDispatcherAgent.Tests
                 host.Settings["PortalCode"] = "Colombia";
                 host.Store(
                     notices: Notice("CAT", 1, categoryIds: "5"),
-                    interests: "<Interest Id=\"1\" CompanyCode=\"ACME\" Title=\"Roads\"><Category CategoryCode=\"45233000\" CategoryTypeCode=\"CPV\" /></Interest>",
-                    categories: "<Category Id=\"5\" Code=\"45233000\" TypeCode=\"CPV\" Norm=\"CPV\" Version=\"2008\" />",
+                    interests: RoadsInterest,
+                    categories: RoadsCategory,
                     series: Counter("AwardsFieldCounter", 5, "DM-CCE-Tendering") + Series("AwardsDigest", Record("CCE"), "DM-CCE-Tendering")
                         + Counter("AwardsFieldCounter", 5) + Series("AwardsDigest", Record("MAIN")));
 
