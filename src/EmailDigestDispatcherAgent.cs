@@ -124,7 +124,7 @@ namespace Fenlalio.Communication.Library.EmailDigestDispatcherAgent
 
                 // If the company has no default language, defaultLanguageCode stays null, and the
                 // template and sentence lookups receive a null language.
-                if (localizationSettings != null && !string.IsNullOrEmpty(localizationSettings.QueryResult.DefaultLanguageCode))
+                if (localizationSettings != null && localizationSettings.QueryResult != null && !string.IsNullOrEmpty(localizationSettings.QueryResult.DefaultLanguageCode))
                 {
                     defaultLanguageCode = localizationSettings.QueryResult.DefaultLanguageCode;
                 }
@@ -407,8 +407,8 @@ namespace Fenlalio.Communication.Library.EmailDigestDispatcherAgent
                         if (fieldCounter1 > 0)
                         {
                             // This and the following All Markets block read the same counter key.
-                            // The list is emptied here, so the All Markets block below cannot use
-                            // the record list and takes only the counter value.
+                            // The list is emptied here, so the All Markets block below takes the
+                            // record count worked out here.
                             List<KeyValuePair<string, string>> serieListTemp = groupSeries["OpportunitiesInTheirInterestsAllMarkets"];
                             resumeDigestItem.NumberOfOpportunitiesWithAccess =
                                 groupSeries["OpportunitiesInTheirInterestsAllMarkets"].Count / fieldCounter1;
@@ -442,9 +442,7 @@ namespace Fenlalio.Communication.Library.EmailDigestDispatcherAgent
                         }
                         if (fieldCounter1b > 0)
                         {
-                            // NumberOfOpportunitiesAllMarkets is set to the per-record field count
-                            // itself, not to a record count derived from the series length.
-                            resumeDigestItem.NumberOfOpportunitiesAllMarkets = fieldCounter1b;
+                            resumeDigestItem.NumberOfOpportunitiesAllMarkets = resumeDigestItem.NumberOfOpportunitiesWithAccess;
                         }
 
                         //Awards --> 2           
@@ -1328,8 +1326,7 @@ namespace Fenlalio.Communication.Library.EmailDigestDispatcherAgent
         }
         /// <summary>
         /// The row's logo is shown only when the managing authority has a skin of its own, or the
-        /// default skin is configured. The image uses the skinCode passed in, not the authority's
-        /// own skin.
+        /// default skin is configured. The image is the authority's skin's logo.
         /// </summary>
         protected static string GetBodyContent(OpportunitiesDigestItem opportunitiesItem, string skinCode, string language)
         {
@@ -1341,7 +1338,7 @@ namespace Fenlalio.Communication.Library.EmailDigestDispatcherAgent
             {
                 result =
                     string.Format("<img src=\"$ApplicationBaseAddress[literal:StaticContent]$Skins/{0}/images/logo.png\" alt=\"logo\" height=\"56\" width=\"184\">",
-                    skinCode);
+                    skins[SkinCodeStr]);
             }
 
             var referenceUrl =
@@ -1382,7 +1379,7 @@ namespace Fenlalio.Communication.Library.EmailDigestDispatcherAgent
             {
                 result =
                     string.Format("<img src=\"$ApplicationBaseAddress[literal:StaticContent]$Skins/{0}/images/logo.png\" alt=\"logo\" height=\"56\" width=\"184\">",
-                    skinCode);
+                    skins[SkinCodeStr]);
             }
 
             var referenceUrl =

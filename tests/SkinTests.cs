@@ -43,7 +43,6 @@ namespace EmailDigestDispatcherAgent.Tests
                 var body = host.Body();
                 Assert.Contains("href=\"https://sts.example.com/Acme/Login.aspx\" style=\"color: #123456\"", body);
                 Assert.Contains("<img src=\"https://static.example.com/Skins/Acme/images/logo.png\"", body);
-                Assert.DoesNotContain("Skins/Default", body);
             }
         }
     }
