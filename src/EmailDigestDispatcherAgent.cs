@@ -33,7 +33,6 @@ using Fenlalio.CommonLibrary.MvcLib.Helpers;
 using Fenlalio.ReferenceData.Entities.Core;
 using Fenlalio.Translator.Services.Contracts.Core;
 using DigestNotificationMessages = AlneDex.BLTemplate.Entities.Helpers.BusinessLineSentences.DigestNotificationMessages;
-using Environment=System.Environment;
 
 namespace Fenlalio.Communication.Library.EmailDigestDispatcherAgent
 {
@@ -88,7 +87,7 @@ namespace Fenlalio.Communication.Library.EmailDigestDispatcherAgent
             // the caller instead of producing an error delivery report.
             var xmlToParseDoc = new XmlDocument();
             xmlToParseDoc.LoadXml(item.ContentData);
-            var content = (XmlElement) xmlToParseDoc.DocumentElement;
+            var content = xmlToParseDoc.DocumentElement;
 
             try
             {
@@ -248,7 +247,7 @@ namespace Fenlalio.Communication.Library.EmailDigestDispatcherAgent
                                 OpportunityDossierGenerated.Repository.Top6GetOpportunityDossierCounterByCompanyCode(callerCompanyCode,
                                     CommonSettings.OpportunitySystemCompanyCode);
 
-                            if (digestOpportunityResponse != null && digestOpportunityResponse != null)
+                            if (digestOpportunityResponse != null)
                             {
                                 digestItems.OpportunitesByCategory = new EntityList<OpportunitiesDigestItem>();
                                 foreach (Top6GetOpportunityDossierCounterByCompanyCodeQueryResultSet item2 in
@@ -532,13 +531,13 @@ namespace Fenlalio.Communication.Library.EmailDigestDispatcherAgent
                         }
 
                         // Four is the fallback id used when the alert group lookup below returns
-                        // nothing. The lookup always asks for code 3.
+                        // nothing. The lookup always asks for the ResumeDigest code.
                         long? alertGroupId = 4;
                         using (var serviceProxy = new EventsServiceClient())
                         {
                             GetEmailAlertGroupByCodeRequestMessage request = new GetEmailAlertGroupByCodeRequestMessage(BusinessTransaction.CurrentContext)
                             {
-                                Code = 3
+                                Code = (int) AlertGroupCodesEnum.ResumeDigest
                             };
                             var response = serviceProxy.GetEmailAlertGroupByCode(request);
                             if (response != null && response.QueryResult != null)
@@ -957,7 +956,7 @@ namespace Fenlalio.Communication.Library.EmailDigestDispatcherAgent
                         else if (string.IsNullOrWhiteSpace(matchSearchParameters.CompanyCode))
                         {
                             searchResultBaseAddress = applicationsServiceProxy.GetCachedApplicationBaseAddressByApplicationName(
-                                matchSearchParameters.ApplicationName); ;
+                                matchSearchParameters.ApplicationName);
                         }
                         else
                         {
