@@ -42,8 +42,8 @@ namespace Fenlalio.Communication.Library.EmailDigestDispatcherAgent
         /// These keys are used both when writing and when reading the dictionary returned by
         /// GetSkinCode, so the spelling must stay the same on both sides.
         /// </summary>
-        private const string SkinCodeStr = "SkingCode";
-        private const string SkinCodeUrlStr = "SkingCodeUrl";
+        private const string SkinCodeStr = "SkinCode";
+        private const string SkinCodeUrlStr = "SkinCodeUrl";
         /// <summary>
         /// This is the value substituted when no base address can be resolved for a placeholder.
         /// Links then keep only their path part.
@@ -218,19 +218,19 @@ namespace Fenlalio.Communication.Library.EmailDigestDispatcherAgent
                                 if (invitationsListResponse.QueryResult != null && invitationsListResponse.QueryResult.Items != null)
                                 {
                                     digestItems.OpportunitesWithInvite = new EntityList<OpportunitiesDigestItem>();
-                                    foreach (var item2 in invitationsListResponse.QueryResult.Items)
+                                    foreach (var invitation in invitationsListResponse.QueryResult.Items)
                                     {
                                         OpportunitiesDigestItem itemResolveInvite = new OpportunitiesDigestItem
                                         {
-                                            RequestUniqueIdentifier = item2.UniqueIdentifier,
-                                            ManagingAuthorityCompanyCode = item2.ManagingAuthorityCompanyCode,
-                                            ManagingAuthorityName = item2.ManagingAuthorityName,
-                                            ProcedureType = item2.ProcedureProfileName,
-                                            RequestReference = item2.RequestReference,
-                                            RequestDescription = item2.Description,
-                                            FullLocation = item2.FullLocation,
-                                            PublishingDate = item2.RequestOnlinePublishingDate,
-                                            ExpirationDate = item2.DueDateForReceivingReplies
+                                            RequestUniqueIdentifier = invitation.UniqueIdentifier,
+                                            ManagingAuthorityCompanyCode = invitation.ManagingAuthorityCompanyCode,
+                                            ManagingAuthorityName = invitation.ManagingAuthorityName,
+                                            ProcedureType = invitation.ProcedureProfileName,
+                                            RequestReference = invitation.RequestReference,
+                                            RequestDescription = invitation.Description,
+                                            FullLocation = invitation.FullLocation,
+                                            PublishingDate = invitation.RequestOnlinePublishingDate,
+                                            ExpirationDate = invitation.DueDateForReceivingReplies
                                         };
                                         digestItems.OpportunitesWithInvite.Add(itemResolveInvite);
                                     }
@@ -250,20 +250,20 @@ namespace Fenlalio.Communication.Library.EmailDigestDispatcherAgent
                             if (digestOpportunityResponse != null)
                             {
                                 digestItems.OpportunitesByCategory = new EntityList<OpportunitiesDigestItem>();
-                                foreach (Top6GetOpportunityDossierCounterByCompanyCodeQueryResultSet item2 in
+                                foreach (Top6GetOpportunityDossierCounterByCompanyCodeQueryResultSet categoryOpportunity in
                                     digestOpportunityResponse.OrderByDescending(cItem => cItem.RequestOnlinePublishingDate))
                                 {
                                     var itemByCategory = new OpportunitiesDigestItem
                                     {
-                                        RequestUniqueIdentifier = item2.UniqueIdentifier,
-                                        ManagingAuthorityCompanyCode = item2.ManagingAuthorityCompanyCode,
-                                        ManagingAuthorityName = item2.ManagingAuthorityName,
-                                        ProcedureType = item2.ProcedureProfileName,
-                                        RequestReference = item2.RequestReference,
-                                        RequestDescription = item2.Description,
-                                        FullLocation = item2.FullLocation,
-                                        PublishingDate = item2.RequestOnlinePublishingDate,
-                                        ExpirationDate = item2.DueDateForReceivingReplies
+                                        RequestUniqueIdentifier = categoryOpportunity.UniqueIdentifier,
+                                        ManagingAuthorityCompanyCode = categoryOpportunity.ManagingAuthorityCompanyCode,
+                                        ManagingAuthorityName = categoryOpportunity.ManagingAuthorityName,
+                                        ProcedureType = categoryOpportunity.ProcedureProfileName,
+                                        RequestReference = categoryOpportunity.RequestReference,
+                                        RequestDescription = categoryOpportunity.Description,
+                                        FullLocation = categoryOpportunity.FullLocation,
+                                        PublishingDate = categoryOpportunity.RequestOnlinePublishingDate,
+                                        ExpirationDate = categoryOpportunity.DueDateForReceivingReplies
                                     };
 
                                     digestItems.OpportunitesByCategory.Add(itemByCategory);
@@ -275,7 +275,7 @@ namespace Fenlalio.Communication.Library.EmailDigestDispatcherAgent
                         if (!CommonSettings.PortalCode.Equals("Colombia"))
                         {
                             digestItems.OtherOpportunites = new EntityList<OpportunitiesDigestItem>();
-                            var possibleOpportunitiesapiProxy = new GetContractNoticePossibleOpportunitiesByCompanyResponseMessage();
+                            var possibleOpportunitiesResponse = new GetContractNoticePossibleOpportunitiesByCompanyResponseMessage();
                             using (var apiProxy = new TenderingServiceClient())
                             {
                                 var possibleOpportunitiesRequest = new GetContractNoticePossibleOpportunitiesByCompanyRequestMessage(BusinessTransaction.CurrentContext)
@@ -283,25 +283,25 @@ namespace Fenlalio.Communication.Library.EmailDigestDispatcherAgent
                                     CategoriesIdsList = idsList,
                                     CompanyCode = callerCompanyCode
                                 };
-                                possibleOpportunitiesapiProxy = apiProxy.GetContractNoticePossibleOpportunitiesByCompany(possibleOpportunitiesRequest);
+                                possibleOpportunitiesResponse = apiProxy.GetContractNoticePossibleOpportunitiesByCompany(possibleOpportunitiesRequest);
                             }
-                            if (possibleOpportunitiesapiProxy != null && possibleOpportunitiesapiProxy.QueryResult != null)
+                            if (possibleOpportunitiesResponse != null && possibleOpportunitiesResponse.QueryResult != null)
                             {
                                 // QueryResult.Items is not null-checked, so a result without items
                                 // throws and the send is reported as failed.
-                                foreach (var item2 in possibleOpportunitiesapiProxy.QueryResult.Items.OrderByDescending(cItem => cItem.RequestOnlinePublishingDate).Take(5))
+                                foreach (var possibleOpportunity in possibleOpportunitiesResponse.QueryResult.Items.OrderByDescending(cItem => cItem.RequestOnlinePublishingDate).Take(5))
                                 {
                                     var resultItem = new OpportunitiesDigestItem
                                         {
-                                            RequestUniqueIdentifier = item2.UniqueIdentifier,
-                                            ManagingAuthorityCompanyCode = item2.ManagingAuthorityCompanyCode,
-                                            ManagingAuthorityName = item2.ManagingAuthorityName,
-                                            ProcedureType = item2.ProcedureProfileName,
-                                            RequestReference = item2.RequestReference,
-                                            RequestDescription = item2.Description,
-                                            FullLocation = item2.FullLocation,
-                                            PublishingDate = item2.RequestOnlinePublishingDate,
-                                            ExpirationDate = item2.DueDateForReceivingReplies
+                                            RequestUniqueIdentifier = possibleOpportunity.UniqueIdentifier,
+                                            ManagingAuthorityCompanyCode = possibleOpportunity.ManagingAuthorityCompanyCode,
+                                            ManagingAuthorityName = possibleOpportunity.ManagingAuthorityName,
+                                            ProcedureType = possibleOpportunity.ProcedureProfileName,
+                                            RequestReference = possibleOpportunity.RequestReference,
+                                            RequestDescription = possibleOpportunity.Description,
+                                            FullLocation = possibleOpportunity.FullLocation,
+                                            PublishingDate = possibleOpportunity.RequestOnlinePublishingDate,
+                                            ExpirationDate = possibleOpportunity.DueDateForReceivingReplies
                                         };
                                     digestItems.OtherOpportunites.Add(resultItem);
                                 }
@@ -341,25 +341,25 @@ namespace Fenlalio.Communication.Library.EmailDigestDispatcherAgent
                             OwnerCompanyCode = callerCompanyCode
                         };
 
-                        //Invites --> 1
-                        var fieldCounter = 0;
+                        //Invites
+                        var invitesFieldCounter = 0;
                         if (groupSeries.ContainsKey("InvitesDigestFieldCounter"))
                         {
                             // The counter series holds its value in the first pair. An empty
                             // counter list makes FirstOrDefault return a default pair with a null
                             // Value, and int.Parse then throws.
-                            fieldCounter = int.Parse(groupSeries["InvitesDigestFieldCounter"].FirstOrDefault().Value);
+                            invitesFieldCounter = int.Parse(groupSeries["InvitesDigestFieldCounter"].FirstOrDefault().Value);
                         }
 
-                        if (fieldCounter > 0)
+                        if (invitesFieldCounter > 0)
                         {
                             List<KeyValuePair<string, string>> serieListTemp = groupSeries["InvitesDigest"];
                             // Each series is a flat list of key/value pairs where every record
-                            // occupies fieldCounter consecutive entries, so the record count is
-                            // the list length divided by the counter. For example, 12 pairs with a
-                            // counter of 4 give 3 invites, and a trailing partial record is
-                            // dropped by the integer division.
-                            resumeDigestItem.NumberOfInvites = groupSeries["InvitesDigest"].Count / fieldCounter;
+                            // occupies invitesFieldCounter consecutive entries, so the record
+                            // count is the list length divided by the counter. For example, 12
+                            // pairs with a counter of 4 give 3 invites, and a trailing partial
+                            // record is dropped by the integer division.
+                            resumeDigestItem.NumberOfInvites = groupSeries["InvitesDigest"].Count / invitesFieldCounter;
                             // This loop consumes the series list in place, because serieListTemp
                             // is the same list instance held in groupSeries. After it runs,
                             // groupSeries["InvitesDigest"] is empty, so any later read of that key
@@ -372,7 +372,7 @@ namespace Fenlalio.Communication.Library.EmailDigestDispatcherAgent
                                 // throwing. A key that appears twice in one slice makes
                                 // SingleOrDefault throw, and the whole send is reported as an
                                 // error.
-                                List<KeyValuePair<string, string>> pairList = serieListTemp.Take(fieldCounter).ToList();
+                                List<KeyValuePair<string, string>> pairList = serieListTemp.Take(invitesFieldCounter).ToList();
                                 var itemResolveInvite = new ResumeDigestItem
                                 {
                                     RequestUniqueIdentifier =
@@ -387,33 +387,33 @@ namespace Fenlalio.Communication.Library.EmailDigestDispatcherAgent
                                 };
                                 resumeDigestItem.OpportunitesWithInvite.Add(itemResolveInvite);
 
-                                // When the list length is not a multiple of fieldCounter, the last
-                                // slice is shorter. RemoveRange then throws ArgumentException
+                                // When the list length is not a multiple of invitesFieldCounter,
+                                // the last slice is shorter. RemoveRange then throws ArgumentException
                                 // because the count exceeds the remaining items, and the catch
                                 // reports the delivery as failed.
-                                serieListTemp.RemoveRange(0, fieldCounter);
+                                serieListTemp.RemoveRange(0, invitesFieldCounter);
                             }
                         }
 
                         //Opportunities in their interests
-                        var fieldCounter1 = 0;
+                        var interestsFieldCounter = 0;
                         if (groupSeries.ContainsKey("OpportunitiesInTheirInterestsAllMarketsFieldCounter"))
                         {
-                            fieldCounter1 = int.Parse(groupSeries["OpportunitiesInTheirInterestsAllMarketsFieldCounter"].FirstOrDefault()
+                            interestsFieldCounter = int.Parse(groupSeries["OpportunitiesInTheirInterestsAllMarketsFieldCounter"].FirstOrDefault()
                                 .Value);
                         }
 
-                        if (fieldCounter1 > 0)
+                        if (interestsFieldCounter > 0)
                         {
                             // This and the following All Markets block read the same counter key.
                             // The list is emptied here, so the All Markets block below takes the
                             // record count worked out here.
                             List<KeyValuePair<string, string>> serieListTemp = groupSeries["OpportunitiesInTheirInterestsAllMarkets"];
                             resumeDigestItem.NumberOfOpportunitiesWithAccess =
-                                groupSeries["OpportunitiesInTheirInterestsAllMarkets"].Count / fieldCounter1;
+                                groupSeries["OpportunitiesInTheirInterestsAllMarkets"].Count / interestsFieldCounter;
                             while (serieListTemp.Any())
                             {
-                                List<KeyValuePair<string, string>> pairList = serieListTemp.Take(fieldCounter1).ToList();
+                                List<KeyValuePair<string, string>> pairList = serieListTemp.Take(interestsFieldCounter).ToList();
                                 var itemOpportunityInterestsAllMarket = new ResumeDigestItem
                                 {
                                     RequestUniqueIdentifier =
@@ -428,36 +428,36 @@ namespace Fenlalio.Communication.Library.EmailDigestDispatcherAgent
                                 };
                                 resumeDigestItem.OpportunitesByCategory.Add(itemOpportunityInterestsAllMarket);
 
-                                serieListTemp.RemoveRange(0, fieldCounter1);
+                                serieListTemp.RemoveRange(0, interestsFieldCounter);
                             }
                         }
 
                         //Opportunities in their interests All Markets
-                        var fieldCounter1b = 0;
+                        var allMarketsFieldCounter = 0;
                         if (groupSeries.ContainsKey("OpportunitiesInTheirInterestsAllMarketsFieldCounter"))
                         {
-                            fieldCounter1b = int.Parse(groupSeries["OpportunitiesInTheirInterestsAllMarketsFieldCounter"].FirstOrDefault()
+                            allMarketsFieldCounter = int.Parse(groupSeries["OpportunitiesInTheirInterestsAllMarketsFieldCounter"].FirstOrDefault()
                                 .Value);
                         }
-                        if (fieldCounter1b > 0)
+                        if (allMarketsFieldCounter > 0)
                         {
                             resumeDigestItem.NumberOfOpportunitiesAllMarkets = resumeDigestItem.NumberOfOpportunitiesWithAccess;
                         }
 
-                        //Awards --> 2           
-                        var fieldCounter2 = 0;
+                        //Awards
+                        var awardsFieldCounter = 0;
                         if (groupSeries.ContainsKey("AwardsFieldCounter"))
                         {
-                            fieldCounter2 = int.Parse(groupSeries["AwardsFieldCounter"].FirstOrDefault().Value);
+                            awardsFieldCounter = int.Parse(groupSeries["AwardsFieldCounter"].FirstOrDefault().Value);
                         }
 
-                        if (fieldCounter2 > 0)
+                        if (awardsFieldCounter > 0)
                         {
                             List<KeyValuePair<string, string>> serieListTemp = groupSeries["AwardsDigest"];
-                            resumeDigestItem.NumberOfAwards = groupSeries["AwardsDigest"].Count / fieldCounter2;
+                            resumeDigestItem.NumberOfAwards = groupSeries["AwardsDigest"].Count / awardsFieldCounter;
                             while (serieListTemp.Any())
                             {
-                                List<KeyValuePair<string, string>> pairList = serieListTemp.Take(fieldCounter2).ToList();
+                                List<KeyValuePair<string, string>> pairList = serieListTemp.Take(awardsFieldCounter).ToList();
                                 var itemAward = new ResumeDigestItem
                                 {
                                     RequestUniqueIdentifier =
@@ -472,15 +472,15 @@ namespace Fenlalio.Communication.Library.EmailDigestDispatcherAgent
                                 };
                                 resumeDigestItem.Awards.Add(itemAward);
 
-                                serieListTemp.RemoveRange(0, fieldCounter2);
+                                serieListTemp.RemoveRange(0, awardsFieldCounter);
                             }
                         }
 
-                        //Proposals in edition --> 3
-                        var fieldCounter3 = 0;
+                        //Proposals in edition
+                        var proposalsInEditionFieldCounter = 0;
                         if (groupSeries.ContainsKey("ProposalsInEditionFieldCounter"))
                         {
-                            fieldCounter3 = int.Parse(groupSeries["ProposalsInEditionFieldCounter"].FirstOrDefault().Value);
+                            proposalsInEditionFieldCounter = int.Parse(groupSeries["ProposalsInEditionFieldCounter"].FirstOrDefault().Value);
                         }
 
                         List<KeyValuePair<string, string>> serieListTemporary = null;
@@ -489,29 +489,29 @@ namespace Fenlalio.Communication.Library.EmailDigestDispatcherAgent
                             serieListTemporary = groupSeries["ProposalsInEditionDigest"];
                         }
 
-                        if (fieldCounter3 > 0)
+                        if (proposalsInEditionFieldCounter > 0)
                         {
                             // Only the count of proposals in edition is taken, with no item list
                             // built. If the counter key exists but "ProposalsInEditionDigest" does
                             // not, serieListTemporary stays null and this line throws.
-                            resumeDigestItem.NumberOfProposalsInEdition = serieListTemporary.Count / fieldCounter3;
+                            resumeDigestItem.NumberOfProposalsInEdition = serieListTemporary.Count / proposalsInEditionFieldCounter;
                         }
 
-                        //Suggested opportunites --> 4
-                        var fieldCounter4 = 0;
+                        //Suggested opportunites
+                        var suggestedOpportunitiesFieldCounter = 0;
                         if (groupSeries.ContainsKey("SuggestedOpportunitiesFieldCounter"))
                         {
-                            fieldCounter4 = int.Parse(groupSeries["SuggestedOpportunitiesFieldCounter"].FirstOrDefault().Value);
+                            suggestedOpportunitiesFieldCounter = int.Parse(groupSeries["SuggestedOpportunitiesFieldCounter"].FirstOrDefault().Value);
                         }
 
-                        if (fieldCounter4 > 0)
+                        if (suggestedOpportunitiesFieldCounter > 0)
                         {
                             List<KeyValuePair<string, string>> serieListTemp = groupSeries["SuggestedOpportunitiesDigest"];
                             resumeDigestItem.TotalOpportunities =
-                                groupSeries["SuggestedOpportunitiesDigest"].Count / fieldCounter4;
+                                groupSeries["SuggestedOpportunitiesDigest"].Count / suggestedOpportunitiesFieldCounter;
                             while (serieListTemp.Any())
                             {
-                                List<KeyValuePair<string, string>> pairList = serieListTemp.Take(fieldCounter4).ToList();
+                                List<KeyValuePair<string, string>> pairList = serieListTemp.Take(suggestedOpportunitiesFieldCounter).ToList();
                                 var itemSuggestedOpportunites = new ResumeDigestItem
                                 {
                                     RequestUniqueIdentifier =
@@ -526,7 +526,7 @@ namespace Fenlalio.Communication.Library.EmailDigestDispatcherAgent
                                 };
                                 resumeDigestItem.SuggestedOpportunites.Add(itemSuggestedOpportunites);
 
-                                serieListTemp.RemoveRange(0, fieldCounter4);
+                                serieListTemp.RemoveRange(0, suggestedOpportunitiesFieldCounter);
                             }
                         }
 
@@ -1484,8 +1484,8 @@ namespace Fenlalio.Communication.Library.EmailDigestDispatcherAgent
         /// </summary>
         private static Dictionary<string, string> GetSkinCode(string companyCode)
         {
-            string skingCode = string.Empty;
-            string skingCodeUrl = string.Empty;
+            string skinCode = string.Empty;
+            string skinCodeUrl = string.Empty;
             var skinList = new Dictionary<string, string>();
 
             GetCompanySkinCodeByCompanyCodeResponseMessage response;
@@ -1501,18 +1501,18 @@ namespace Fenlalio.Communication.Library.EmailDigestDispatcherAgent
 
             if (response != null && response.QueryResult != null)
             {
-                skingCode = response.QueryResult.SkinCode;
-                skingCodeUrl = response.QueryResult.SkinCode;
+                skinCode = response.QueryResult.SkinCode;
+                skinCodeUrl = response.QueryResult.SkinCode;
             }
 
-            if (string.IsNullOrEmpty(skingCode))
+            if (string.IsNullOrEmpty(skinCode))
             {
-                skingCode = ConfigurationManager.AppSettings["DefaultApplicationSkinName"];
-                skingCodeUrl = ConfigurationManager.AppSettings["DefaultApplicationSkinUrl"];
+                skinCode = ConfigurationManager.AppSettings["DefaultApplicationSkinName"];
+                skinCodeUrl = ConfigurationManager.AppSettings["DefaultApplicationSkinUrl"];
             }
 
-            skinList.Add(SkinCodeStr, skingCode);
-            skinList.Add(SkinCodeUrlStr, skingCodeUrl);
+            skinList.Add(SkinCodeStr, skinCode);
+            skinList.Add(SkinCodeUrlStr, skinCodeUrl);
 
             return skinList;
 
@@ -1602,7 +1602,7 @@ namespace Fenlalio.Communication.Library.EmailDigestDispatcherAgent
                             CategoryRefData categoryRefData = CategoryRefDataCache.Instance.GetCurrentCatalogVersion(item.InterestCategoryCode, item.InterestCategoryTypeCode);
                             if (categoryRefData != null)
                             {
-                                var TenderingCategoryResult = new GetCategoriesByCodeNormVersionResponseMessage();
+                                var tenderingCategoryResult = new GetCategoriesByCodeNormVersionResponseMessage();
                                 using (var tenderingProxy = new TenderingServiceClient())
                                 {
                                     GetCategoriesByCodeNormVersionRequestMessage tenderingRequest = new GetCategoriesByCodeNormVersionRequestMessage(BusinessTransaction.CurrentContext)
@@ -1611,12 +1611,12 @@ namespace Fenlalio.Communication.Library.EmailDigestDispatcherAgent
                                         CategoryRefDataNorm = categoryRefData.Norm,
                                         CategoryRefDataVersion = categoryRefData.Version
                                     };
-                                    TenderingCategoryResult = tenderingProxy.GetCategoriesByCodeNormVersion(tenderingRequest);
+                                    tenderingCategoryResult = tenderingProxy.GetCategoriesByCodeNormVersion(tenderingRequest);
                                 }
 
-                                if (TenderingCategoryResult != null && TenderingCategoryResult.QueryResult != null)
+                                if (tenderingCategoryResult != null && tenderingCategoryResult.QueryResult != null)
                                 {
-                                    TenderingCategoryResult.QueryResult.Items.Each(objItem => categoriesIdsList.Add(objItem.Id));
+                                    tenderingCategoryResult.QueryResult.Items.Each(objItem => categoriesIdsList.Add(objItem.Id));
                                 }
                             }
                         }
