@@ -9,6 +9,9 @@ using AlneDex.Entities.Marketplace.Tendering;
 using Fenlalio.CommonLibrary.Entities.Communications;
 using Xunit;
 
+// Mono's AppDomain.CreateDomain is not safe to call from several threads at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace EmailDigestDispatcherAgent.Tests
 {
     /// <summary>
